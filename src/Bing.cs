@@ -26,6 +26,7 @@ namespace Chiri
         static readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
 
         static string IndexFile { get { return Path.Combine(Store.Cache, "bing.json"); } }
+        static string Site { get { return Environment.GetEnvironmentVariable("CHIRI_BING") ?? "https://cn.bing.com"; } }
 
         /// <summary>本地那几张，没有就是空。</summary>
         public static List<object> List()
@@ -50,7 +51,7 @@ namespace Chiri
                 List<object> hits;
                 try
                 {
-                    string body = await http.GetStringAsync("https://cn.bing.com/HPImageArchive.aspx?format=js&idx=0&n=8&mkt=zh-CN").ConfigureAwait(false);
+                    string body = await http.GetStringAsync(Site + "/HPImageArchive.aspx?format=js&idx=0&n=8&mkt=zh-CN").ConfigureAwait(false);
                     hits = Json.Arr(Json.Get(Json.Obj(Json.Parse(body)), "images")) ?? new List<object>();
                 }
                 catch { hits = new List<object>(); }
@@ -75,7 +76,7 @@ namespace Chiri
                     string p = Path.Combine(Store.Cache, file);
                     bool ok = File.Exists(p);
                     // Tries the UHD size first and falls back to the listed URL.
-                    if (!ok) ok = await Fetch(new[] { "https://cn.bing.com" + url.Replace("_1920x1080", "_UHD"), "https://cn.bing.com" + url }, p).ConfigureAwait(false);
+                    if (!ok) ok = await Fetch(new[] { Site + url.Replace("_1920x1080", "_UHD"), Site + url }, p).ConfigureAwait(false);
                     // Only entries whose image is on disk are kept, so the index never points at a
                     // missing file.
                     if (ok) items.Add(entry);
