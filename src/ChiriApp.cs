@@ -189,7 +189,7 @@ namespace Chiri {
                     main.SetZoom(CfgNum("uiScale", 1), CfgBool("autoScale", true));
                     break;
                 case "timer": TimerAction(m); break;
-                case "close": main.HideMain(); break;          // 关窗口只收起到托盘
+                case "close": main.HideMain(); CloseHint(); break;          // 关窗口只收起到托盘
                 case "minimize": main.WindowState = FormWindowState.Minimized; break;
                 case "quit": Quit(); break;
                 case "update":
