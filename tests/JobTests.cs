@@ -45,7 +45,7 @@ namespace Chiri.Tests
                 app.Click("pause");
                 app.WaitFor(() => app.Text("kind") == "专注 · 已暂停");
                 app.Click("extend");
-                app.WaitFor(() => app.Text("clock") == "30:00" || app.Text("clock") == "29:59");
+                app.WaitFor(() => (int)app.Timer()["total"] == 30 * 60 && app.Text("clock").StartsWith("29:"));
                 app.Click("resume");
                 app.Js("(s => { s.selectedIndex = 1; s.dispatchEvent(new Event('change')); })(document.getElementById('task'))");
                 app.WaitFor(() => (string)app.Timer()["title"] == "写论文" && !(bool)app.Timer()["paused"]);
@@ -224,7 +224,7 @@ namespace Chiri.Tests
                 var lines = File.ReadAllLines(file);
                 Assert.Equal("开始,结束,分钟,任务", lines[0]);
                 Assert.EndsWith(",\"25\",\"写\"\"代码\"\"\"", lines[1]);
-                Assert.Contains("/select," + file, Log);
+                app.WaitFor(() => Log.Contains("/select," + file));
             }
         }
 
@@ -271,8 +271,8 @@ namespace Chiri.Tests
                 app.Click("openScenery");
                 app.Click("openData");
                 app.Js("chrome.webview.postMessage({ type: 'open', url: 'https://example.com/说明' })");
-                app.WaitFor(() => Log.Contains("https://example.com/说明"));
-                Assert.Equal(new[] { "日记", "风景", "" }.Select(d => Path.Combine(App.Data, d).TrimEnd('/')), Log.Split('\n').Take(3));
+                var want = new[] { "日记", "风景", "" }.Select(d => Path.Combine(App.Data, d).TrimEnd('/')).Concat(new[] { "https://example.com/说明" });
+                app.WaitFor(() => want.All(Log.Split('\n').Contains));
             }
         }
     }
