@@ -70,9 +70,12 @@ namespace Microsoft.Web.WebView2.Core
             Directory.CreateDirectory(dir);
             string portFile = Path.Combine(dir, "DevToolsActivePort");
             File.Delete(portFile);
+            // WebView2 offers no translation; Chromium would, for a page in another language.
+            Directory.CreateDirectory(Path.Combine(dir, "Default"));
+            if (!File.Exists(Path.Combine(dir, "Default", "Preferences"))) File.WriteAllText(Path.Combine(dir, "Default", "Preferences"), "{\"translate\":{\"enabled\":false}}");
             var b = owner.FindForm()?.Bounds ?? new Rectangle(0, 0, 1100, 720);
             string args = "--user-data-dir=\"" + dir + "\" --remote-debugging-port=0 --no-first-run --no-default-browser-check"
-                + " --disable-background-networking --disable-component-update --disable-sync --disable-quic --password-store=basic --disable-features=Translate"
+                + " --disable-background-networking --disable-component-update --disable-sync --disable-quic --password-store=basic"
                 + (Environment.UserName == "root" ? " --no-sandbox --test-type" : "")
                 + $" --window-position={b.X},{b.Y} --window-size={b.Width},{b.Height} --app=data:text/html,";
             core.browser = Process.Start(new ProcessStartInfo(env.Browser, args) { UseShellExecute = false });
@@ -121,9 +124,7 @@ namespace Microsoft.Web.WebView2.Core
 
         internal void Zoom(double factor)
         {
-            _ = Send("Emulation.setDeviceMetricsOverride", new Dictionary<string, object> {
-                ["width"] = 0, ["height"] = 0, ["deviceScaleFactor"] = factor, ["mobile"] = false,
-            });
+            _ = ExecuteScriptAsync("document.documentElement.style.zoom = " + factor.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
 
         /// <summary>Chromium's window stays where the form is, and minimized while the form can't be seen.</summary>
@@ -131,7 +132,14 @@ namespace Microsoft.Web.WebView2.Core
         {
             try
             {
-                if (!form.Visible || form.WindowState == FormWindowState.Minimized) { await Window(new Dictionary<string, object> { ["windowState"] = "minimized" }); return; }
+                if (!form.Visible || form.WindowState == FormWindowState.Minimized)
+                {
+                    // Off the screen first, as Windows parks minimized windows: with no window
+                    // manager (bare Xvfb) minimizing alone leaves the window where it was.
+                    await Window(new Dictionary<string, object> { ["left"] = -32000, ["top"] = -32000 });
+                    await Window(new Dictionary<string, object> { ["windowState"] = "minimized" });
+                    return;
+                }
                 await Window(new Dictionary<string, object> { ["windowState"] = "normal" });
                 var b = form.Bounds;
                 await Window(new Dictionary<string, object> { ["left"] = b.X, ["top"] = b.Y, ["width"] = b.Width, ["height"] = b.Height });
@@ -260,7 +268,6 @@ namespace Microsoft.Web.WebView2.WinForms
             if (CoreWebView2 != null) return;
             var core = await CoreWebView2.Start(environment ?? await CoreWebView2Environment.CreateAsync(), this);
             CoreWebView2 = core;
-            if (zoom != 1) core.Zoom(zoom);
             var form = FindForm();
             if (form == null) return;
             EventHandler follow = (s, e) => core.Follow(form);
