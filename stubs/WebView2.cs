@@ -71,8 +71,9 @@ namespace Microsoft.Web.WebView2.Core
             string portFile = Path.Combine(dir, "DevToolsActivePort");
             File.Delete(portFile);
             // WebView2 offers no translation; Chromium would, for a page in another language.
-            Directory.CreateDirectory(Path.Combine(dir, "Default"));
-            if (!File.Exists(Path.Combine(dir, "Default", "Preferences"))) File.WriteAllText(Path.Combine(dir, "Default", "Preferences"), "{\"translate\":{\"enabled\":false}}");
+            string prefs = Path.Combine(dir, "Default", "Preferences");
+            Directory.CreateDirectory(Path.GetDirectoryName(prefs));
+            if (!File.Exists(prefs)) File.WriteAllText(prefs, "{\"translate\":{\"enabled\":false}}");
             var b = owner.FindForm()?.Bounds ?? new Rectangle(0, 0, 1100, 720);
             string args = "--user-data-dir=\"" + dir + "\" --remote-debugging-port=0 --no-first-run --no-default-browser-check"
                 + " --disable-background-networking --disable-component-update --disable-sync --disable-quic --password-store=basic"
