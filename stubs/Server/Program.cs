@@ -26,8 +26,6 @@ static class Server
     static readonly List<Dictionary<string, object>> sessions = new List<Dictionary<string, object>>();
     static int lastUid;
 
-    static long Now { get { return (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds; } }
-
     static void Main(string[] args)
     {
         dir = Path.GetFullPath(args.Length > 1 ? args[1] : ".");
@@ -53,7 +51,7 @@ static class Server
                 Dictionary<string, object> o;
                 try { o = Api(ctx.Request, path); }
                 catch (Fail f) { res.StatusCode = f.Code; o = new Dictionary<string, object> { ["error"] = f.Message }; }
-                o["now"] = Now;
+                o["now"] = Util.NowMs;
                 Send(res, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(Json.Stringify(o)));
                 return;
             }
@@ -122,19 +120,19 @@ static class Server
                         if (Json.Get(r, "rid") is string rid && !mine.ContainsKey(rid)) { mine[rid] = r; saved++; }
                     return new Dictionary<string, object> { ["saved"] = saved };
                 case "/api/together":
-                    var open = sessions.FirstOrDefault(s => (long)s["endAt"] > Now);
+                    var open = sessions.FirstOrDefault(s => (long)s["endAt"] > Util.NowMs);
                     if (open == null)
                     {
                         double minutes = Math.Max(1, Json.Num(body, "minutes", 25));
                         open = new Dictionary<string, object> {
                             ["sid"] = "s" + Guid.NewGuid().ToString("N").Substring(0, 8), ["by"] = me.Uid,
-                            ["endAt"] = Now + (long)(minutes * 60000), ["members"] = new List<object> { me.Uid },
+                            ["endAt"] = Util.NowMs + (long)(minutes * 60000), ["members"] = new List<object> { me.Uid },
                         };
                         sessions.Add(open);
                     }
                     return new Dictionary<string, object> { ["session"] = open };
                 case "/api/join":
-                    var ses = sessions.FirstOrDefault(s => (string)s["sid"] == Json.Str(body, "sid") && (long)s["endAt"] > Now);
+                    var ses = sessions.FirstOrDefault(s => (string)s["sid"] == Json.Str(body, "sid") && (long)s["endAt"] > Util.NowMs);
                     if (ses == null) throw new Fail(404, "这一轮已经结束了");
                     var members = (List<object>)ses["members"];
                     if (!members.Contains(me.Uid)) members.Add(me.Uid);
@@ -174,7 +172,7 @@ static class Server
 
     static Dictionary<string, object> Room(Account me)
     {
-        long dayStart = (long)(DateTime.Today.ToUniversalTime() - new DateTime(1970, 1, 1)).TotalMilliseconds;
+        long dayStart = Util.Ms(DateTime.Today.ToUniversalTime());
         var members = accounts.Values.Where(a => status.ContainsKey(a.Uid)).Select(a => {
             var m = new Dictionary<string, object>(status[a.Uid]) { ["uid"] = a.Uid, ["name"] = a.Name };
             m["today"] = rounds.TryGetValue(a.Uid, out var rs) ? rs.Values.Where(r => Json.Num(r, "end") >= dayStart).Sum(r => Json.Num(r, "minutes")) : 0;
@@ -182,7 +180,7 @@ static class Server
         }).ToList();
         return new Dictionary<string, object> {
             ["me"] = me.Uid, ["account"] = AccountOf(me), ["members"] = members,
-            ["sessions"] = sessions.Where(s => (long)s["endAt"] > Now).Cast<object>().ToList(),
+            ["sessions"] = sessions.Where(s => (long)s["endAt"] > Util.NowMs).Cast<object>().ToList(),
         };
     }
 
