@@ -9,6 +9,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -171,7 +172,7 @@ namespace Chiri.Tests
         }
 
         [Fact]
-        public void RoomCallRules()
+        public async Task RoomCallRules()
         {
             var listener = new HttpListener();
             int port = Server.FreePort();
@@ -196,15 +197,15 @@ namespace Chiri.Tests
                 }
             }) { IsBackground = true }.Start();
 
-            Assert.Equal("先在设置里填好自习室服务器地址", room.Call("GET", "/api/room").Result.Error);
-            var info = room.Call("GET", "/api/info").Result;
+            Assert.Equal("先在设置里填好自习室服务器地址", (await room.Call("GET", "/api/room")).Error);
+            var info = await room.Call("GET", "/api/info");
             Assert.Null(info.Error);
             Assert.InRange(room.Skew, 59000, 61000);
             room.On = true;
             token = "tok";
-            Assert.Equal("服务器坏了", room.Call("GET", "/api/room").Result.Error);
-            Assert.Equal("自习室出错了（502）", room.Call("POST", "/api/auth/code", new Dictionary<string, object>(), auth: false).Result.Error);
-            Assert.Equal(401, room.Call("GET", "/api/room").Result.Code);
+            Assert.Equal("服务器坏了", (await room.Call("GET", "/api/room")).Error);
+            Assert.Equal("自习室出错了（502）", (await room.Call("POST", "/api/auth/code", new Dictionary<string, object>(), auth: false)).Error);
+            Assert.Equal(401, (await room.Call("GET", "/api/room")).Code);
             Assert.Equal(new[] { "/api/info ", "/api/room Bearer tok", "/api/auth/code ", "/api/room Bearer tok" }, seen);
             listener.Stop();
         }
