@@ -79,6 +79,8 @@ namespace Chiri.Tests
 
         public T Ui<T>(Func<T> f) { return (T)Main.Invoke(f); }
         public void Ui(Action f) { Main.Invoke(f); }
+        /// <summary>What the tray menu does as it opens.</summary>
+        public void OpenMenu() { Ui(() => typeof(ChiriApp).GetMethod("RefreshMenu", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Chiri, null)); }
         public Dictionary<string, object> Timer() { return Ui(() => Get<FocusTimer>("timer").State()); }
 
         /// <summary>Runs a script in the page and gives its value as JSON text.</summary>

@@ -92,7 +92,7 @@ namespace Chiri.Tests
                 Assert.StartsWith("迟日 · 专注 2", app.Ui(() => tray.Text));
                 Assert.Equal("focus|False|False|25", app.Get<string>("traySig"));
                 Assert.NotEqual(IntPtr.Zero, app.Get<IntPtr>("trayIconHandle"));
-                app.Ui(() => typeof(ChiriApp).GetMethod("RefreshMenu", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app.Chiri, null));
+                app.OpenMenu();
                 Assert.Equal("暂停", app.Get<ToolStripMenuItem>("timerItem").Text);
                 Assert.Equal("今天还没有专注", app.Get<ToolStripMenuItem>("statItem").Text);
                 app.Ui(() => app.Get<ToolStripMenuItem>("stopItem").PerformClick());

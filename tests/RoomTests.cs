@@ -227,7 +227,7 @@ namespace Chiri.Tests
                 {
                     Publish(17, new string('0', 64));
                     app.WaitFor(() => app.Text("updTitle").StartsWith("新版本 0.17（2026-12-13）"), 30);
-                    app.Ui(() => typeof(ChiriApp).GetMethod("RefreshMenu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(app.Chiri, null));
+                    app.OpenMenu();
                     Assert.Equal("新版本 0.17 可以更新了…", app.Get<ToolStripMenuItem>("updItem").Text);
                     app.Click("updInstall");
                     app.WaitFor(() => app.Text("updState") == "下载的安装程序和服务器公布的校验值对不上，这次先不更新");
