@@ -319,8 +319,8 @@ namespace Chiri {
             // release listener hold off window-activation checks for the next minute.
             lastUpdateCheck = DateTime.UtcNow;
             // Relative paths are joined to the site after escaping each segment, so a name with
-            // spaces becomes %20 while the slashes stay; absolute URLs pass through unchanged.
-            string Abs(string p) => !p.StartsWith("/") ? p : site + string.Join("/", p.Split('/').Select(Uri.EscapeDataString));
+            // spaces becomes %20 while the slashes and a fragment's # stay; absolute URLs pass through unchanged.
+            string Abs(string p) => !p.StartsWith("/") ? p : site + string.Join("/", p.Split('/').Select(Uri.EscapeDataString)).Replace("%23", "#");
             try {
                 var r = Json.Obj(Json.Parse(await updHttp.GetStringAsync($"{site}/version.json?t={Util.NowMs}")));
                 var win = Json.Obj(Json.Get(r, "win"));

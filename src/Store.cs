@@ -152,8 +152,16 @@ namespace Chiri
         public static void AppendRound(Dictionary<string, object> rec)
         {
             // Append only, with no temp file; a crash mid-write leaves at most one bad last line,
-            // which Rounds skips.
-            File.AppendAllText(RoundFile, Json.Stringify(rec) + "\n", Util.UTF8);
+            // which Rounds skips and which is ended here so the new record keeps a line of its own.
+            string sep = "";
+            if (File.Exists(RoundFile))
+                using (var fs = File.OpenRead(RoundFile))
+                    if (fs.Length > 0)
+                    {
+                        fs.Seek(-1, SeekOrigin.End);
+                        if (fs.ReadByte() != '\n') sep = "\n";
+                    }
+            File.AppendAllText(RoundFile, sep + Json.Stringify(rec) + "\n", Util.UTF8);
         }
 
         // ---------- 风景 ----------

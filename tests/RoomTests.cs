@@ -219,7 +219,7 @@ namespace Chiri.Tests
                 File.WriteAllBytes(Path.Combine(server.Dir, "ChiriSetup.exe"), setup);
                 string sha = string.Concat(SHA256.Create().ComputeHash(setup).Select(b => b.ToString("X2")));
                 void Publish(int build, string hash) => File.WriteAllText(Path.Combine(server.Dir, "version.json"),
-                    "{\"version\":\"0." + build + "\",\"date\":\"2026-12-13\",\"notes\":\"更稳了\",\"url\":\"/news\",\"win\":{\"build\":" + build
+                    "{\"version\":\"0." + build + "\",\"date\":\"2026-12-13\",\"notes\":\"更稳了\",\"win\":{\"build\":" + build
                     + ",\"exe\":\"/ChiriSetup.exe\",\"size\":" + setup.Length + ",\"sha256\":\"" + hash + "\"}}");
                 foreach (var d in Directory.GetDirectories(Path.GetTempPath(), "chiri-update-*")) Directory.Delete(d, true);
                 App.Wipe("{\"roomURL\":\"" + server.Url + "\"}");
@@ -227,6 +227,7 @@ namespace Chiri.Tests
                 {
                     Publish(17, new string('0', 64));
                     app.WaitFor(() => app.Text("updTitle").StartsWith("新版本 0.17（2026-12-13）"), 30);
+                    Assert.Equal(server.Url + "/#install", Json.Parse(app.Js("document.getElementById('updLink').dataset.url")));
                     app.OpenMenu();
                     Assert.Equal("新版本 0.17 可以更新了…", app.Get<ToolStripMenuItem>("updItem").Text);
                     app.Click("updInstall");

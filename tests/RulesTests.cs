@@ -135,7 +135,7 @@ namespace Chiri.Tests
         public void BadRoundLinesAreSkipped()
         {
             Store.AppendRound(new Dictionary<string, object> { ["id"] = "A", ["minutes"] = 25.0 });
-            File.AppendAllText(Store.RoundFile, "{\"id\": \"B\", \"minu\n[]\n");
+            File.AppendAllText(Store.RoundFile, "{\"id\": \"B\", \"minu\n[]\n{\"id\": \"D\"");
             Store.AppendRound(new Dictionary<string, object> { ["id"] = "C", ["title"] = "行\n二" });
             var ids = Store.Rounds().Select(r => Json.Str(Json.Obj(r), "id")).ToList();
             Assert.Equal(new[] { "A", "C" }, ids);
