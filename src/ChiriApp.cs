@@ -6,13 +6,11 @@ using System.IO;
 using System.Linq;
 using System.Media;
 using System.Net.Http;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
 
 namespace Chiri {
     sealed class ChiriApp {
@@ -84,8 +82,8 @@ namespace Chiri {
             // Reading Handle forces the native window and the WebView host control to be created
             // now, so hotkey registration and BeginInvoke from the event thread have a real window
             // handle before the message loop starts.
-            var hMain = main.Handle;          // 先把窗口句柄造好
-            var hWeb = main.Web.Handle;
+            _ = main.Handle;          // 先把窗口句柄造好
+            _ = main.Web.Handle;
             RegisterHotKeys();
             ListenEvents();
             ApplyRoom();
@@ -450,9 +448,8 @@ namespace Chiri {
 
         async void RoomStatus() {
             if (!room.Ready) return;
-            var a = timer.State();
             var body = new Dictionary<string, object> {
-                ["state"] = timer.Kind, ["paused"] = timer.Paused, ["endAt"] = a["endAt"],
+                ["state"] = timer.Kind, ["paused"] = timer.Paused, ["endAt"] = timer.State()["endAt"],
                 ["remaining"] = timer.Left, ["total"] = timer.Total, ["client"] = "win", ["up"] = timer.Up,
             };
             RoomGot(await room.Call("POST", "/api/status", body, auth: true));

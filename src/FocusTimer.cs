@@ -95,7 +95,7 @@ namespace Chiri
             int add = (int)Math.Round(minutes * 60);
             Total += add;
             if (Paused) Remaining += add;
-            else EndAt = EndAt.HasValue ? (DateTime?)EndAt.Value.AddSeconds(add) : null;
+            else EndAt = EndAt.HasValue ? EndAt.Value.AddSeconds(add) : null;
             if (OnChange != null) OnChange();
         }
 

@@ -40,7 +40,7 @@ namespace Chiri
                 Directory.CreateDirectory(d);
             // 内部目录藏起来，省得用户翻到
             foreach (var d in new[] { Cache, Backup })
-                try { var di = new DirectoryInfo(d); di.Attributes |= FileAttributes.Hidden; } catch { }
+                try { new DirectoryInfo(d).Attributes |= FileAttributes.Hidden; } catch { }
         }
 
         // ---------- data.json ----------
