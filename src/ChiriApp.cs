@@ -335,7 +335,7 @@ namespace Chiri {
                     ["date"] = Json.Str(win, "date", Json.Str(r, "date")),
                     ["notes"] = Json.Str(win, "notes", Json.Str(r, "notes")),
                     ["url"] = Abs(Json.Str(r, "url", "/#install")),
-                    ["zip"] = Abs(exe),
+                    ["exe"] = Abs(exe),
                     ["sha256"] = sha.ToLowerInvariant(),
                     ["size"] = Json.Num(win, "size"),
                     ["current"] = "0.37",
@@ -362,9 +362,9 @@ namespace Chiri {
         async void InstallUpdate() {
             var info = updateFound;
             if (updating || info == null) return;
-            string zip = Json.Str(info, "zip");
+            string exe = Json.Str(info, "exe");
             string want = Json.Str(info, "sha256");
-            if (zip == "" || want == "") { UpdateError("更新信息不完整，可以去官网下载新版"); return; }
+            if (exe == "" || want == "") { UpdateError("更新信息不完整，可以去官网下载新版"); return; }
             updating = true;
             string dir = Path.Combine(Path.GetTempPath(), "chiri-update-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             string file = Path.Combine(dir, "ChiriSetup.exe");
@@ -373,7 +373,7 @@ namespace Chiri {
                 Directory.CreateDirectory(dir);
                 // ResponseHeadersRead starts streaming before the body arrives, so a large
                 // installer is hashed and written chunk by chunk instead of buffered in memory.
-                using (var resp = await updHttp.GetAsync(zip, HttpCompletionOption.ResponseHeadersRead)) {
+                using (var resp = await updHttp.GetAsync(exe, HttpCompletionOption.ResponseHeadersRead)) {
                     if (!resp.IsSuccessStatusCode) throw new Exception($"服务器返回 {(int)resp.StatusCode}");
                     // Without a Content-Length header the size from version.json is used; if both
                     // are missing the total is 0 and progress stays at 0.
