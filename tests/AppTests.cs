@@ -9,8 +9,8 @@ using Xunit;
 
 namespace Chiri.Tests
 {
-    /// <summary>Each job of the program, from its start, through the page in Chromium.</summary>
-    public class JobTests
+    /// <summary>What the program does, from its start, through the page in Chromium.</summary>
+    public class AppTests
     {
         static string Diary { get { return Path.Combine(App.Data, "日记", App.Today + ".md"); } }
         static string Log { get { return File.Exists(App.Explorer) ? File.ReadAllText(App.Explorer) : ""; } }
